@@ -1,0 +1,13 @@
+using JalsaNex;
+
+namespace JalsaNex
+{
+    internal class ContainedApp
+    {
+        public string ExePath;
+        public string Name;
+        public bool NetworkBlocked;
+        public bool SensorsBlocked;
+        public bool Missing;
+    }
+}
