@@ -695,7 +695,7 @@ internal static class TelemetryCatalog
                 if (!OfficeInstalled()) return TState.Absent;
                 int? a = Ops.GetDword("HKCU", @"SOFTWARE\Policies\Microsoft\office\16.0\common", "qmenable");
                 int? b = Ops.GetDword("HKCU", @"SOFTWARE\Policies\Microsoft\office\common\clienttelemetry", "disabletelemetry");
-                return (a!=null && a.Value == 0) && b?.Value == 1 ? TState.Off : TState.Active;
+                return (a!=null && a.Value == 0) && b == 1 ? TState.Off : TState.Active;
             },
             Disable = () =>
             {

@@ -210,16 +210,16 @@ namespace JalsaNex
             }
         }
 
-        public enum SvcState { NotInstalled, Running, Stopped, Other }
+        public enum SvcState { Missing, Running, Stopped, Other }
 
         public static SvcState ServiceStatus(string name)
         {
             ProcResult r = Run("sc.exe", "query \"" + Arg(name) + "\"", 15000);
             if (!r.Ok)
             {
-                if (r.ExitCode == 1060) return SvcState.NotInstalled;
+                if (r.ExitCode == 1060) return SvcState.Missing;
                 if (!KeyExists("HKLM", @"SYSTEM\CurrentControlSet\Services\" + name))
-                    return SvcState.NotInstalled;
+                    return SvcState.Missing;
                 return SvcState.Other;
             }
             string o = (r.StdOut ?? "");

@@ -39,6 +39,9 @@ internal static class Dialogs
         return result;
     }
 
+    // Уведомление из одной строки.
+    public static void Info(Window owner, string title, string message) => Info(owner, title, new[] { message });
+
     // Простое уведомление-список (например, по итогам применения профиля).
     public static void Info(Window owner, string title, IEnumerable<string> lines)
     {

@@ -84,7 +84,7 @@ internal static class Enforce
         lock (Gate) { set = Load(); }
         if (set.Count == 0) return back;
         foreach (var it in items)
-            if (set.Contains(it.Id) && states.TryGetValue(it.Id, out var s) && s == TState.On) back.Add(it);
+            if (set.Contains(it.Id) && states.TryGetValue(it.Id, out var s) && s == TState.Active) back.Add(it);
         return back;
     }
 
