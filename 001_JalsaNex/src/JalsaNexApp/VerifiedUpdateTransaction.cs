@@ -68,9 +68,9 @@ internal static class VerifiedUpdateTransaction
             foreach (Item item in items)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(item.Target)!);
-                using FileStream read = File.OpenRead(item.Source);
-                using FileStream write = new(item.Prepared, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                read.CopyTo(write); write.Flush(true);
+                using (FileStream read = File.OpenRead(item.Source))
+                using (FileStream write = new(item.Prepared, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                { read.CopyTo(write); write.Flush(true); }
                 if (Hash(item.Prepared) != item.NextHash) throw new IOException("Destination staging hash mismatch");
             }
 
