@@ -60,13 +60,7 @@ namespace JalsaNex
             var result = new List<InstalledApp>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            string[][] roots =
-            {
-                new[] { "HKLM", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
-                new[] { "HKLM32", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
-                new[] { "HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
-            };
-            foreach (var root in roots)
+            foreach (var root in UninstallRoots)
             {
                 foreach (var key in Ops.SubKeyNames(root[0], root[1]))
                 {
@@ -77,16 +71,8 @@ namespace JalsaNex
                     if (Ops.GetString(root[0], path, "ParentKeyName") != null) continue;       // компонент/патч
                     if (dn.StartsWith("KB", StringComparison.OrdinalIgnoreCase) && dn.Length <= 10) continue;
 
-                    var il = (Ops.GetString(root[0], path, "InstallLocation") ?? "").Trim().Trim('"').TrimEnd('\\');
-                    var icon = Ops.GetString(root[0], path, "DisplayIcon");
-                    string iconDir = "";
-                    if (!string.IsNullOrWhiteSpace(icon))
-                    {
-                        try { iconDir = (Path.GetDirectoryName(icon.Trim().Trim('"').Split(',')[0]) ?? "").TrimEnd('\\'); } catch { iconDir = ""; }
-                    }
-                    // InstallLocation пуст или указывает на общий корень — берём папку из иконки
-                    if (il.Length == 0 || IsGenericRoot(il)) il = iconDir;
-                    if (il.Length < 4 || IsGenericRoot(il)) continue; // общий корень — никогда не эталон программы
+                    var il = InstallDir(root[0], path);
+                    if (il == null) continue;                         // общий корень — никогда не эталон программы
                     if (!Directory.Exists(il)) continue;              // программы уже нет на диске
                     if (!seen.Add(il)) continue;                      // одна программа — один пункт
 
@@ -118,6 +104,28 @@ namespace JalsaNex
             }
 
             return result.OrderByDescending(a => Score(a)).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+        }
+
+        internal static readonly string[][] UninstallRoots =
+        {
+            new[] { "HKLM", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
+            new[] { "HKLM32", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
+            new[] { "HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
+        };
+
+        /// <summary>Папка программы по записи Uninstall (path — ключ записи); null, если это общий корень.</summary>
+        internal static string InstallDir(string root, string path)
+        {
+            var il = (Ops.GetString(root, path, "InstallLocation") ?? "").Trim().Trim('"').TrimEnd('\\');
+            var icon = Ops.GetString(root, path, "DisplayIcon");
+            string iconDir = "";
+            if (!string.IsNullOrWhiteSpace(icon))
+            {
+                try { iconDir = (Path.GetDirectoryName(icon.Trim().Trim('"').Split(',')[0]) ?? "").TrimEnd('\\'); } catch { iconDir = ""; }
+            }
+            // InstallLocation пуст или указывает на общий корень — берём папку из иконки
+            if (il.Length == 0 || IsGenericRoot(il)) il = iconDir;
+            return il.Length < 4 || IsGenericRoot(il) ? null : il;
         }
 
         /// <summary>Корень диска, ProgramFiles, ProgramData, Windows, LocalAppData, AppData или профиль пользователя — это общий каталог, а не программа.</summary>
