@@ -77,7 +77,7 @@ internal sealed class PayloadView
             foreach (var item in node.EnumerateObject())
             {
                 Walk(item.Value, path + "/" + item.Name.Replace("~", "~0").Replace("/", "~1"), reveal, result);
-                if (result.Limited) return;
+                if (result.Limited && result.Fields.Count >= MaxFields) return;
             }
         }
         else if (node.ValueKind == JsonValueKind.Array)
@@ -86,7 +86,7 @@ internal sealed class PayloadView
             foreach (var item in node.EnumerateArray())
             {
                 Walk(item, path + "/" + index++.ToString(CultureInfo.InvariantCulture), reveal, result);
-                if (result.Limited) return;
+                if (result.Limited && result.Fields.Count >= MaxFields) return;
             }
         }
         else
