@@ -22,7 +22,7 @@ internal sealed class UpdateInfo
 /// Обновление: проверка манифеста издателя, загрузка изменившихся файлов или полного установщика,
 /// проверенная замена и перезапуск.
 /// </summary>
-internal static partial class Updater
+internal static class Updater
 {
     /// <summary>Адрес манифеста; переменная NORRORIO_UPDATE_URL заменяет его (проверка на своём сервере).</summary>
     const string ManifestUrl = "https://updates.norrorio.example/privacy/manifest.txt";
@@ -366,6 +366,24 @@ internal static partial class Updater
         catch (Exception e)
         {
             return Lang.T("Не удалось скачать обновление: ") + Root(e).Message;
+        }
+    }
+
+    /// <summary>
+    /// Перезапуск (смена языка, проверенное обновление): Mutex уходит ДО запуска копии,
+    /// иначе она ловила бы наш же Mutex и молча выходила.
+    /// </summary>
+    public static void RelaunchSelf()
+    {
+        App.ReleaseInstanceLock();
+        try
+        {
+            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false });
+        }
+        catch (Exception e)
+        {
+            App.ReacquireInstanceLock();
+            Diag.Error("перезапуск", e);
         }
     }
 
