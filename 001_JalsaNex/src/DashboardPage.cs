@@ -313,12 +313,9 @@ internal class DashboardPage : Grid
     {
         var s = new StackPanel();
         foreach (var c in children) s.Children.Add(c);
-        return new Border
-        {
-            Background = Theme.Bg2, BorderBrush = Theme.Line, BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(14), Padding = new Thickness(20, 16, 20, 16),
-            Margin = new Thickness(0, 0, 0, 14), Child = s,
-        };
+        var card = Theme.Card(s, new Thickness(20, 16, 20, 16));
+        card.Margin = new Thickness(0, 0, 0, 14);
+        return card;
     }
 
     static StackPanel Row(params Button[] buttons)

@@ -106,11 +106,12 @@ internal class DiagnosticDataPage : Grid
         return bar;
     }
 
-    static Border Card(UIElement child, Thickness padding) => new()
+    static Border Card(UIElement child, Thickness padding)
     {
-        Background = Theme.Bg2, BorderBrush = Theme.Line, BorderThickness = new Thickness(1),
-        CornerRadius = new CornerRadius(12), Padding = padding, Margin = new Thickness(0, 0, 0, 14), Child = child,
-    };
+        var card = Theme.Card(child, padding);
+        card.Margin = new Thickness(0, 0, 0, 14);
+        return card;
+    }
 
     // Кликабельная рамка: мышь, Enter/пробел и видимый фокус.
     static Border Clickable(Border b, string name, Action act)
