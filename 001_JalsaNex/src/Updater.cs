@@ -313,6 +313,8 @@ internal static class Updater
                 return VerifiedUpdateTransaction.Probe(baseDir, info.Version);
             }, () => VerifiedUpdateTransaction.Probe(baseDir, cur));
             baselineOk = true;
+            if (Ops.KeyExists("HKLM", SetupInfo.UninstallKey))
+                Ops.SetStringValue("HKLM", SetupInfo.UninstallKey, "DisplayVersion", Short(info.Version));
             RelaunchAfterExit(Path.Combine(baseDir, SetupInfo.ExeName));
             return null;
         }

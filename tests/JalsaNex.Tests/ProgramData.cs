@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Enforce and Lang keep their files in the program's fixed data folder; the tests that write there
+// Enforce, Lang, Backup, Diag and Sandbox keep their files in the program's fixed data folder; the tests that write there
 // run one after another and leave the folder as they found it.
 [CollectionDefinition("ProgramData")]
 public class ProgramDataCollection : ICollectionFixture<ProgramData> { }
@@ -10,7 +10,7 @@ public sealed class ProgramData : IDisposable
 {
     static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NORRORIO Privacy");
-    static readonly string[] Files = { "enforced.txt", "lang.txt" };
+    static readonly string[] Files = { "enforced.txt", "lang.txt", "original.txt", "containers.txt", "norrorio-privacy.log" };
     readonly bool _existed = Directory.Exists(Dir);
     readonly Dictionary<string, byte[]> _before = new();
 
