@@ -20,6 +20,8 @@ internal static class Backup
         lock (Gate)
         {
             var map = Load();
+            if (map == null)
+                return false;
             if (map.ContainsKey(key))
                 return true;
             map[key] = value;
@@ -65,7 +67,7 @@ internal static class Backup
     public static bool TryGet(string key, out string? value)
     {
         lock (Gate)
-            return Load().TryGetValue(key, out value);
+            return (Load() ?? new()).TryGetValue(key, out value);
     }
 
     public static void Forget(string key)
@@ -73,7 +75,7 @@ internal static class Backup
         lock (Gate)
         {
             var map = Load();
-            if (map.Remove(key))
+            if (map != null && map.Remove(key))
                 Save(map);
         }
     }
@@ -170,13 +172,16 @@ internal static class Backup
 
     public static void ForgetRaw(string key) => Forget("raw:" + key);
 
-    static Dictionary<string, string> Load()
+    // Null, если файл есть, но прочитать его не вышло или папка данных подменена ссылкой: такое не перезаписывается.
+    static Dictionary<string, string>? Load()
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
         {
             if (!File.Exists(FilePath))
                 return map;
+            if ((new DirectoryInfo(Dir).Attributes & FileAttributes.ReparsePoint) != 0)
+                return null;
             foreach (var line in File.ReadAllLines(FilePath))
             {
                 var tab = line.IndexOf('\t');
@@ -186,6 +191,7 @@ internal static class Backup
         }
         catch
         {
+            return null;
         }
 
         return map;
@@ -196,6 +202,8 @@ internal static class Backup
         try
         {
             EnsureDir();
+            if (!_secured)
+                return false;
             var lines = new List<string>();
             foreach (var kv in map)
                 lines.Add(Uri.EscapeDataString(kv.Key) + "\t" + Uri.EscapeDataString(kv.Value));

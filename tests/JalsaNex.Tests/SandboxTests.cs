@@ -14,7 +14,8 @@ public class SandboxTests
         File.WriteAllBytes(exe, new byte[] { 0x4D, 0x5A });
         try
         {
-            Assert.NotNull(Sandbox.Contain(exe, out _));
+            // icacls здесь нет: папка данных не закрыта правами, журнал в неё не пишется, и контейнер не создаётся
+            Assert.StartsWith("Не удалось сохранить исходные разрешения в журнал", Sandbox.Contain(exe, out _));
             Assert.DoesNotContain(Sandbox.List(), c => string.Equals(c.ExePath, exe, StringComparison.OrdinalIgnoreCase));
             foreach (string cap in Ops.SensorCaps)
                 Assert.Null(Backup.RawOrDefault("consent:" + cap + ":" + exe.ToLowerInvariant(), null));

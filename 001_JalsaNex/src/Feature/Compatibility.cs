@@ -89,7 +89,7 @@ internal static class PathGuard
         string full;
         try { full = Path.GetFullPath(d); }
         catch { return "Путь указан неверно."; }
-        if (!Path.IsPathRooted(full))
+        if (!Path.IsPathFullyQualified(d))
             return "Укажите полный путь, начиная с буквы диска.";
 
         if (IsProtected(full))

@@ -143,7 +143,7 @@ namespace JalsaNex
         internal void Clear()
         {
             foreach (var item in _items) { item.Event.Forget(); item.Fields.Clear(); }
-            _items.Clear(); Snapshot.Clear();
+            _items.Clear(); Snapshot.Clear(); Dropped = 0;
         }
         static string Limit(string? text, int max = 4096) =>
             (text ?? "") is var s && s.Length > max ? s[..max] + "…" : s;

@@ -72,6 +72,8 @@ namespace JalsaNex
         static extern bool CloseHandle(IntPtr h);
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr LocalFree(IntPtr h);
+        [DllImport("advapi32.dll")]
+        static extern IntPtr FreeSid(IntPtr pSid);
 
         public static int LastPid;
 
@@ -82,7 +84,7 @@ namespace JalsaNex
             var folder = Path.GetDirectoryName(exePath);
             // детерминированное имя контейнера: стабильное между запусками (важно для чистки).
             var baseName = Sanitize(Path.GetFileNameWithoutExtension(exePath));
-            if (baseName.Length > 37) baseName = baseName.Substring(0, 37);
+            if (baseName.Length > 32) baseName = baseName.Substring(0, 32); // имя контейнера — не длиннее 64 символов
             var container = "NORRORIO.Container." + baseName + "." + PathHash(exePath);
 
             IntPtr appSid;
@@ -176,6 +178,7 @@ namespace JalsaNex
                 if (attrList != IntPtr.Zero) { DeleteProcThreadAttributeList(attrList); Marshal.FreeHGlobal(attrList); }
                 if (capArray != IntPtr.Zero) Marshal.FreeHGlobal(capArray);
                 foreach (var s in capSids) LocalFree(s);
+                FreeSid(appSid);
             }
         }
 
@@ -240,6 +243,7 @@ namespace JalsaNex
                         string text;
                         if (ConvertSidToStringSid(sid, out text) && Directory.Exists(folder))
                             Ops.Run("icacls.exe", "\"" + folder + "\" /remove:g *" + text + " /T /C /Q", 120000);
+                        FreeSid(sid);
                     }
                     DeleteAppContainerProfile(name);
                 }

@@ -86,9 +86,9 @@ namespace JalsaNex
                         MainExe = GhostScanner.FindMainExe(il),
                     };
                     var loww = il.ToLowerInvariant();
-                    app.HasAutostart = autoruns.Any(a => a.Contains(loww));
-                    app.ServiceCount = services.Count(s => s[1].Contains(loww));
-                    app.TaskCount = tasks.Count(x => x.Contains(loww));
+                    app.HasAutostart = autoruns.Any(a => a.Contains(loww + "\\"));
+                    app.ServiceCount = services.Count(s => s[1].Contains(loww + "\\"));
+                    app.TaskCount = tasks.Count(x => x.Contains(loww + "\\"));
                     app.NetworkNow = running.Any(d => d.StartsWith(loww + "\\") || d == loww);
 
                     if (app.MainExe != null)
@@ -211,7 +211,7 @@ namespace JalsaNex
             {
                 try
                 {
-                    var p = Process.GetProcessById(c.Pid);
+                    using var p = Process.GetProcessById(c.Pid);
                     var exe = p.MainModule.FileName;
                     if (!string.IsNullOrEmpty(exe)) set.Add(Path.GetDirectoryName(exe).ToLowerInvariant());
                 }

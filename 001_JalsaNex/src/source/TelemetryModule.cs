@@ -40,8 +40,6 @@ namespace JalsaNex
             Foreground = Theme.Ink, Margin = new Thickness(16, 0, 0, 0)
         };
 
-        volatile string[] _toggleWhy;
-
         public TelemetryPage(Window owner)
         {
             _owner = owner;
@@ -470,8 +468,8 @@ namespace JalsaNex
                     if (turnOff) Enforce.Remember(item.Id); else Enforce.Forget(item.Id);
                 }
                 TState after = item.State();
-                _toggleWhy = (!ok && turnOff) ? Enforce.FailureLines(new[] { item }) : null;
-                return System.Tuple.Create(ok, after);
+                string[] why = (!ok && turnOff) ? Enforce.FailureLines(new[] { item }) : null;
+                return System.Tuple.Create(ok, after, why);
             }, this, r =>
             {
                 tog.Busy = false;
@@ -480,7 +478,7 @@ namespace JalsaNex
                 tog.IsOn = after == TState.Off;
                 // Refresh the pill in place.
                 pillHost.Content = UI.StatePill(after);
-                if (!r.Item1) Dialogs.Info(_owner, item.Name, _toggleWhy
+                if (!r.Item1) Dialogs.Info(_owner, item.Name, r.Item3
                     ?? new[] { Ops.IsAdmin() ? "Операция выполнена частично: Windows отклонила часть изменений." : "Операция выполнена частично. Возможно, нужны права администратора." });
             }, delegate(string err)
             {
