@@ -112,6 +112,9 @@ namespace JalsaNex
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr LocalFree(IntPtr h);
 
+        [DllImport("advapi32.dll")]
+        private static extern IntPtr FreeSid(IntPtr pSid);
+
         public static int LastPid;
 
         // network=true: контейнер видит интернет и локальную сеть, но камера, микрофон и геолокация
@@ -122,7 +125,7 @@ namespace JalsaNex
             string folder = Path.GetDirectoryName(exePath);
 
             string appName = Sanitize(Path.GetFileNameWithoutExtension(exePath));
-            if (appName.Length > 37) appName = appName.Substring(0, 37);
+            if (appName.Length > 32) appName = appName.Substring(0, 32); // имя контейнера — не длиннее 64 символов
             string container = "NORRORIO.Container." + appName + "." + PathHash(exePath);
 
             IntPtr appSid;
@@ -225,6 +228,7 @@ namespace JalsaNex
                 if (attrList != IntPtr.Zero) { DeleteProcThreadAttributeList(attrList); Marshal.FreeHGlobal(attrList); }
                 if (capsPtr != IntPtr.Zero) Marshal.FreeHGlobal(capsPtr);
                 foreach (IntPtr p in capSids) LocalFree(p);
+                FreeSid(appSid);
             }
         }
 
@@ -289,9 +293,10 @@ namespace JalsaNex
                     string folder = line.Substring(tab + 1);
                     IntPtr sid;
                     string s;
-                    if (DeriveAppContainerSidFromAppContainerName(name, out sid) >= 0
-                        && ConvertSidToStringSid(sid, out s) && Directory.Exists(folder))
+                    bool derived = DeriveAppContainerSidFromAppContainerName(name, out sid) >= 0;
+                    if (derived && ConvertSidToStringSid(sid, out s) && Directory.Exists(folder))
                         Ops.Run("icacls.exe", "\"" + folder + "\" /remove:g *" + s + " /T /C /Q", 120000);
+                    if (derived) FreeSid(sid);
                     DeleteAppContainerProfile(name);
                 }
                 File.Delete(StateFile);

@@ -24,6 +24,7 @@ namespace JalsaNex
             lock (Gate)
             {
                 Dictionary<string, string> map = Load();
+                if (map == null) return false;
                 if (map.ContainsKey(key)) return true;
                 map[key] = value;
                 return Save(map);
@@ -60,7 +61,7 @@ namespace JalsaNex
         {
             lock (Gate)
             {
-                return Load().TryGetValue(key, out value);
+                return (Load() ?? new Dictionary<string, string>()).TryGetValue(key, out value);
             }
         }
 
@@ -69,7 +70,7 @@ namespace JalsaNex
             lock (Gate)
             {
                 Dictionary<string, string> map = Load();
-                if (map.Remove(key)) Save(map);
+                if (map != null && map.Remove(key)) Save(map);
             }
         }
 
@@ -193,19 +194,21 @@ namespace JalsaNex
             Forget("raw:" + key);
         }
 
+        // Null, если файл есть, но прочитать его не вышло или папка подменена ссылкой: такое не перезаписывается.
         private static Dictionary<string, string> Load()
         {
             var m = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 if (!File.Exists(FilePath)) return m;
+                if ((new DirectoryInfo(Dir).Attributes & FileAttributes.ReparsePoint) != 0) return null;
                 foreach (string line in File.ReadAllLines(FilePath))
                 {
                     int tab = line.IndexOf('\t');
                     if (tab > 0) m[Uri.UnescapeDataString(line.Substring(0, tab))] = Uri.UnescapeDataString(line.Substring(tab + 1));
                 }
             }
-            catch { }
+            catch { return null; }
             return m;
         }
 
@@ -214,6 +217,7 @@ namespace JalsaNex
             try
             {
                 EnsureDir();
+                if (!_secured) return false;
                 List<string> lines = new List<string>();
                 foreach (KeyValuePair<string, string> kv in map)
                     lines.Add(Uri.EscapeDataString(kv.Key) + "\t" + Uri.EscapeDataString(kv.Value));

@@ -70,6 +70,7 @@ internal class SetupWindow : Window
         Content = root;
 
         SourceInitialized += (_, _) => Brand.ApplyDarkTitleBar(this);
+        Closing += (_, e) => e.Cancel = _step == 3; // пока идёт установка, окно не закрывается
         Show(0);
     }
 

@@ -131,6 +131,7 @@ internal class UninstallWindow : Window
 
         SetButtons(("Отмена", "ghost", Close), ("Удалить", "primary", Start));
         SourceInitialized += (_, _) => Brand.ApplyDarkTitleBar(this);
+        Closing += (_, e) => e.Cancel = _buttons.Children.Count == 0; // без кнопок идёт удаление: окно не закрывается
     }
 
     void SetButtons(params (string Label, string Kind, Action Act)[] buttons)

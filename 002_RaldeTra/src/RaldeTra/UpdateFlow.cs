@@ -62,6 +62,7 @@ internal class UpdateWindow : Window
     string _dir;
     string? _error;
     bool _recovered;
+    bool _done;
 
     public UpdateWindow()
     {
@@ -108,6 +109,7 @@ internal class UpdateWindow : Window
 
         SourceInitialized += (_, _) => Brand.ApplyDarkTitleBar(this);
         Loaded += (_, _) => Start();
+        Closing += (_, e) => e.Cancel = !_done; // пока идёт обновление, окно не закрывается
     }
 
     void SetProgress(double pct, string? text)
@@ -147,6 +149,7 @@ internal class UpdateWindow : Window
 
     void Done()
     {
+        _done = true;
         bool relaunch = _relaunch;
         try
         {

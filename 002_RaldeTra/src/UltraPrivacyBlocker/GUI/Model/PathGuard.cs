@@ -109,7 +109,7 @@ namespace JalsaNex
             if (x.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0) return "В пути недопустимые символы.";
             string f;
             try { f = Path.GetFullPath(x); } catch { return "Путь указан неверно."; }
-            if (!Path.IsPathRooted(f)) return "Укажите полный путь, начиная с буквы диска.";
+            if (!Path.IsPathFullyQualified(x)) return "Укажите полный путь, начиная с буквы диска.";
             if (IsProtected(f)) return "В эту папку устанавливать нельзя — при удалении программы её содержимое было бы стёрто целиком. Добавьте к пути подпапку, например «\\NORRORIO Privacy».";
             try
             {
