@@ -3,7 +3,7 @@ using System.Text;
 using JalsaNex;
 using Xunit;
 
-// The program's own copy of the verified update (001_JalsaNex/src/JalsaNexApp).
+// The program's own copy of the verified update (001_JalsaNex/src/VerifiedUpdateTransaction.cs).
 public sealed class UpdateTransactionTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("jalsanex-app-").FullName;
