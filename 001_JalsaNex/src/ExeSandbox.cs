@@ -1,5 +1,4 @@
 using System.IO;
-using RuleFile = System.IO.File;
 
 namespace JalsaNex
 {
@@ -31,8 +30,8 @@ namespace JalsaNex
             System.Collections.Generic.List<ContainedApp> rows = new System.Collections.Generic.List<ContainedApp>();
             try
             {
-                if (!RuleFile.Exists(StateFile)) return rows;
-                foreach (string raw in RuleFile.ReadAllLines(StateFile))
+                if (!File.Exists(StateFile)) return rows;
+                foreach (string raw in File.ReadAllLines(StateFile))
                 {
                     string exe = raw.Trim();
                     if (exe.Length == 0) continue;
@@ -40,7 +39,7 @@ namespace JalsaNex
                     {
                         ExePath = exe,
                         Name = Path.GetFileNameWithoutExtension(exe),
-                        Missing = !RuleFile.Exists(exe),
+                        Missing = !File.Exists(exe),
                         NetworkBlocked = Ops.FirewallRuleExists(RuleName(exe)),
                         SensorsBlocked = SensorsDenied(exe)
                     });
@@ -147,10 +146,10 @@ namespace JalsaNex
             {
                 Directory.CreateDirectory(StateDir);
                 var set = new System.Collections.Generic.HashSet<string>(
-                    RuleFile.Exists(StateFile) ? RuleFile.ReadAllLines(StateFile) : new string[0],
+                    File.Exists(StateFile) ? File.ReadAllLines(StateFile) : new string[0],
                     System.StringComparer.OrdinalIgnoreCase);
                 set.Add(exe);
-                RuleFile.WriteAllLines(StateFile, System.Linq.Enumerable.Where(set, s => s.Trim().Length > 0));
+                File.WriteAllLines(StateFile, System.Linq.Enumerable.Where(set, s => s.Trim().Length > 0));
             }
             catch { }
         }
@@ -159,10 +158,10 @@ namespace JalsaNex
         {
             try
             {
-                if (!RuleFile.Exists(StateFile)) return;
-                var set = new System.Collections.Generic.HashSet<string>(RuleFile.ReadAllLines(StateFile), System.StringComparer.OrdinalIgnoreCase);
+                if (!File.Exists(StateFile)) return;
+                var set = new System.Collections.Generic.HashSet<string>(File.ReadAllLines(StateFile), System.StringComparer.OrdinalIgnoreCase);
                 set.RemoveWhere(s => string.Equals(s.Trim(), exe, System.StringComparison.OrdinalIgnoreCase));
-                RuleFile.WriteAllLines(StateFile, System.Linq.Enumerable.Where(set, s => s.Trim().Length > 0));
+                File.WriteAllLines(StateFile, System.Linq.Enumerable.Where(set, s => s.Trim().Length > 0));
             }
             catch { }
         }

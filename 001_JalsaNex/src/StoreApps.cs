@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RuleFile = System.IO.File;
 
 namespace JalsaNex
 {

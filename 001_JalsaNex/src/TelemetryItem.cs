@@ -2,7 +2,6 @@ using System;
 using System.Linq; using System.Text;
 using System.IO;
 using System.Security.Principal;
-using RuleFile = System.IO.File;
 
 namespace JalsaNex
 {
