@@ -265,7 +265,7 @@ internal class AboutPage : Grid
             else if (tog.IsOn) autoLine.Text = Lang.T("Проверка…");
             autoLine.Visibility = autoLine.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         };
-        Action changed = () => Dispatcher.BeginInvoke((Action)refresh);
+        Action changed = () => Dispatcher.BeginInvoke(refresh);
         card.Loaded += (s, e) => { AutoUpdate.Changed -= changed; AutoUpdate.Changed += changed; refresh(); };
         card.Unloaded += (s, e) => AutoUpdate.Changed -= changed;
 
@@ -327,9 +327,9 @@ internal class AboutPage : Grid
         {
             if (upd.HasDelta)
             {
-                string? error = Updater.DownloadAndApplyDelta(upd, out bool baselineOk, progress, phase);
+                string? error = Updater.DownloadAndApplyDelta(upd, out bool filesReplaced, progress, phase);
                 if (error == null)
-                    return Tuple.Create(baselineOk ? "delta" : "uptodate", (string?)null);
+                    return Tuple.Create(filesReplaced ? "delta" : "uptodate", (string?)null);
             }
             return Tuple.Create("full", Updater.DownloadAndLaunch(upd, progress, phase));
         }, this, r =>

@@ -83,8 +83,7 @@ internal class App : Application
         };
         Scrollbars.Apply(app);
 
-        var mainArgs = Environment.GetCommandLineArgs();
-        var initial = mainArgs.Length > 1 ? mainArgs[1] : "dashboard";
+        var initial = argv.Length > 1 ? argv[1] : "dashboard";
         var win = new MainWindow(initial);
         // NORRORIO_TOPMOST=1: окно поверх всех, в левом верхнем углу.
         if (Environment.GetEnvironmentVariable("NORRORIO_TOPMOST") == "1")

@@ -115,10 +115,10 @@ internal class MainWindow : Window
             Content = stack,
         };
 
-        var footer = new DockPanel();
+        var sidebarLayout = new DockPanel();
         var footBox = new Border { Padding = new Thickness(20, 12, 20, 16) };
-        var footer4 = new StackPanel();
-        footer4.Children.Add(new Border { Height = 1, Background = Theme.Line, Margin = new Thickness(0, 0, 0, 12) });
+        var footerStack = new StackPanel();
+        footerStack.Children.Add(new Border { Height = 1, Background = Theme.Line, Margin = new Thickness(0, 0, 0, 12) });
         var statusTone = Ops.IsAdmin() || ShotMode ? Theme.Mint : Theme.Warn;
         var statusRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         statusRow.Children.Add(new Border
@@ -132,25 +132,25 @@ internal class MainWindow : Window
             FontFamily = Theme.Font, FontSize = 11.5, Foreground = Theme.Muted,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        footer4.Children.Add(statusRow);
-        footer4.Children.Add(new TextBlock
+        footerStack.Children.Add(statusRow);
+        footerStack.Children.Add(new TextBlock
         {
             Text = "v" + Updater.CurrentVersion().ToString(3) + Lang.T(" · локально, без облака"),
             FontFamily = Theme.Font, FontSize = 10.5, Foreground = Theme.Dim,
             Margin = new Thickness(0, 6, 0, 0),
         });
         if (AutoNotice)
-            footer4.Children.Add(new TextBlock
+            footerStack.Children.Add(new TextBlock
             {
                 Text = Lang.T("Автообновление включено. Выключить можно в «О программе»."),
                 FontFamily = Theme.Font, FontSize = 10.5, Foreground = Theme.Muted,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0),
             });
-        footBox.Child = footer4;
+        footBox.Child = footerStack;
         DockPanel.SetDock(footBox, Dock.Bottom);
-        footer.Children.Add(footBox);
-        footer.Children.Add(navScroll);
-        sidebar.Child = footer;
+        sidebarLayout.Children.Add(footBox);
+        sidebarLayout.Children.Add(navScroll);
+        sidebar.Child = sidebarLayout;
         Grid.SetColumn(sidebar, 0);
         return sidebar;
     }
@@ -159,7 +159,7 @@ internal class MainWindow : Window
     {
         var bar = new Border { Width = 3, Background = Brushes.Transparent, CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 0, 13, 0) };
         // Метка пункта; активный выделяется цветом и жирностью в Navigate.
-        var label_block = new TextBlock
+        var labelBlock = new TextBlock
         {
             Text = label, FontFamily = Theme.Font, FontSize = 13.5, Foreground = Theme.Muted,
             TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
@@ -167,7 +167,7 @@ internal class MainWindow : Window
         var row = new DockPanel { LastChildFill = true };
         DockPanel.SetDock(bar, Dock.Left);
         row.Children.Add(bar);
-        row.Children.Add(label_block);
+        row.Children.Add(labelBlock);
         var item = new Border
         {
             Padding = new Thickness(19, 8, 16, 8), Margin = new Thickness(8, 1, 8, 1),
@@ -175,7 +175,7 @@ internal class MainWindow : Window
             Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand,
             Child = row,
         };
-        item.Tag = new object[] { bar, label_block, accent };
+        item.Tag = new object[] { bar, labelBlock, accent };
         item.MouseLeftButtonUp += (_, _) => Navigate(key);
         item.KeyDown += (_, ke) =>
         {

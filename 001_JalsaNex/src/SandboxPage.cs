@@ -87,13 +87,12 @@ internal class SandboxPage : Grid
             line.Children.Add(t);
             s.Children.Add(line);
         }
-        var card = new Border
+        return new Border
         {
             Background = Theme.Bg2, BorderBrush = Theme.Line, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(14), Padding = new Thickness(20, 16, 20, 14),
             Margin = new Thickness(0, 0, 0, 14), Child = s,
         };
-        return card;
     }
 
     // ---------- общая оболочка режима ----------
@@ -126,8 +125,7 @@ internal class SandboxPage : Grid
             LineHeight = 18,
         });
 
-        var body2 = new StackPanel { Margin = new Thickness(15, 0, 0, 0) };
-        body = body2;
+        body = new StackPanel { Margin = new Thickness(15, 0, 0, 0) };
         s.Children.Add(body);
 
         return new Border
@@ -319,7 +317,7 @@ internal class SandboxPage : Grid
                     });
                     return;
                 }
-                _list.Children.Add(UI.Section(apps.Select(a => (FrameworkElement)Row(a)).ToList()));
+                _list.Children.Add(UI.Section(apps.Select(a => Row(a)).ToList()));
             },
             err =>
             {

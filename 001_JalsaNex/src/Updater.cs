@@ -286,11 +286,11 @@ internal static class Updater
 
     /// <summary>
     /// Заменяет изменившиеся файлы с пробным запуском новой версии; null — готово.
-    /// <paramref name="baselineOk"/> — файлы заменены (false: они уже соответствовали версии).
+    /// <paramref name="filesReplaced"/> — файлы заменены (false: они уже соответствовали версии).
     /// </summary>
-    public static string? DownloadAndApplyDelta(UpdateInfo info, out bool baselineOk, Action<long, long?>? progress, Action<string>? phase)
+    public static string? DownloadAndApplyDelta(UpdateInfo info, out bool filesReplaced, Action<long, long?>? progress, Action<string>? phase)
     {
-        baselineOk = false;
+        filesReplaced = false;
         var root = Backup.SecuredSubdirOrNull("updates", "delta");
         if (root == null)
             return Lang.T("Каталог данных программы не удалось закрыть от записи обычным пользователям — ") + Lang.T("дельта-обновление отменено.");
@@ -312,7 +312,7 @@ internal static class Updater
                 phase?.Invoke(Lang.T("Проверяем обновление…"));
                 return VerifiedUpdateTransaction.Probe(baseDir, info.Version);
             }, () => VerifiedUpdateTransaction.Probe(baseDir, cur));
-            baselineOk = true;
+            filesReplaced = true;
             if (Ops.KeyExists("HKLM", SetupInfo.UninstallKey))
                 Ops.SetStringValue("HKLM", SetupInfo.UninstallKey, "DisplayVersion", Short(info.Version));
             RelaunchAfterExit(Path.Combine(baseDir, SetupInfo.ExeName));

@@ -16,8 +16,8 @@ var root=new StackPanel{Margin=new Thickness(16,16,16,16)};
 root.Children.Add(UI.PageTitle("Монитор приложений"));
 root.Children.Add(UI.PageSub("Установленные программы и их каналы. «Шумные» — сверху."));
 var bar=new DockPanel{Margin=new Thickness(0,0,0,8)};
-var re=Theme.Btn("Обновить список","ghost");re.Click+=(s,e)=>Scan();
-DockPanel.SetDock(re,Dock.Left);re.Margin=new Thickness(0,0,10,0);bar.Children.Add(re);
+var refresh=Theme.Btn("Обновить список","ghost");refresh.Click+=(s,e)=>Scan();
+DockPanel.SetDock(refresh,Dock.Left);refresh.Margin=new Thickness(0,0,10,0);bar.Children.Add(refresh);
 _filter=new TextBox{FontFamily=Theme.Font,FontSize=13,Foreground=Theme.Ink,Background=Theme.Bg2,
 BorderBrush=Theme.LineStrong,BorderThickness=new Thickness(1),Padding=new Thickness(12,8,12,8),CaretBrush=Theme.Ink,MinWidth=260,VerticalContentAlignment=VerticalAlignment.Center};
 var fgrid=new Grid();fgrid.Children.Add(_filter);
@@ -81,7 +81,7 @@ void RenderStore()
 }
 FrameworkElement StoreRow(StoreApp a)
 {
- var body=new StackPanel();var card=(FrameworkElement)Theme.Card(body,new Thickness(16,12,16,12));card.Margin=new Thickness(0,0,0,8);
+ var body=new StackPanel();var card=Theme.Card(body,new Thickness(16,12,16,12));card.Margin=new Thickness(0,0,0,8);
  var r=new DockPanel();
  var channels=StoreApps.Channels(a);
  // 1.9.30-beta: кнопки закреплены за правый край строки.
@@ -89,16 +89,16 @@ FrameworkElement StoreRow(StoreApp a)
  if(StoreApps.HasOurRecord(a))
  {
   var ret=Theme.Btn("Вернуть доступ","ghost");
-  ret.Click+=(s,e)=>{string any;bool ok=StoreApps.RestoreSensors(a,out any);
-   Dialogs.Info(_owner,a.Display,new[]{ok?Lang.T("Исходные разрешения возвращены."):Lang.T("Не удалось вернуть: ")+any});ScanStore();};
+  ret.Click+=(s,e)=>{string error;bool ok=StoreApps.RestoreSensors(a,out error);
+   Dialogs.Info(_owner,a.Display,new[]{ok?Lang.T("Исходные разрешения возвращены."):Lang.T("Не удалось вернуть: ")+error});ScanStore();};
   acts.Children.Add(ret);
  }
  if(channels!=null)
  {
   var rev=Theme.Btn("Отозвать доступ","ghost",Theme.Warn);rev.Margin=new Thickness(acts.Children.Count>0?8:0,0,0,0);
-  rev.Click+=(s,e)=>{string any;bool ok=StoreApps.RevokeSensors(a,out any);
+  rev.Click+=(s,e)=>{string error;bool ok=StoreApps.RevokeSensors(a,out error);
    Dialogs.Info(_owner,a.Display,new[]{ok?Lang.T("Доступ к камере, микрофону и геолокации отозван. Вернуть можно кнопкой «Вернуть доступ» на этой же строке.")
-    :Lang.T("Не удалось отозвать: ")+any});ScanStore();};
+    :Lang.T("Не удалось отозвать: ")+error});ScanStore();};
   acts.Children.Add(rev);
  }
  r.Children.Add(acts);
@@ -122,7 +122,7 @@ void Render()
  // Счётчик видимости. 1.9.5-beta.
  _status.Text=Lang.T("Приложений: ")+_apps.Count+(q.Length>0||_channel.Length>0?Lang.T(" · показано: ")+shown.Count:"")
   +Lang.T(". Принадлежность каналов определяется по папке установки.");
- if(shown.Count>0)_list.Children.Add(UI.Section(shown.Select(a=>(FrameworkElement)Row(a)).ToList()));
+ if(shown.Count>0)_list.Children.Add(UI.Section(shown.Select(a=>Row(a)).ToList()));
  if(shown.Count==0&&_apps.Count>0)
   _list.Children.Add(new TextBlock{Text=Lang.T("Ничего не найдено. Измените запрос или снимите фильтр."),
    FontFamily=Theme.Font,FontSize=13,Foreground=Theme.Dim,Margin=new Thickness(2,4,0,8)});
@@ -175,21 +175,20 @@ FrameworkElement Row(InstalledApp a)
   VerticalAlignment=VerticalAlignment.Center};
  if(a.MainExe!=null)
  {
-  var c=Theme.Btn("В контейнер","ghost");
-  c.Margin=_narrow?new Thickness(0,0,0,6):new Thickness(0,0,8,0);
-  c.Click+=(s,e)=>{
+  var contain=Theme.Btn("В контейнер","ghost");
+  contain.Margin=_narrow?new Thickness(0,0,0,6):new Thickness(0,0,8,0);
+  contain.Click+=(s,e)=>{
    if(!Dialogs.Confirm(_owner,Lang.T("Поместить «")+a.Name+Lang.T("» в контейнер?"),Lang.T("Правила брандмауэра отрежут сеть, доступ к камере, микрофону и геолокации будет отозван — до кнопки «Выпустить» на странице контейнера.")+"\n\n"+a.MainExe,"В контейнер"))return;
    ContainFlow.Run(this,_owner,a.MainExe,null);
   };
-  right.Children.Add(c);
+  right.Children.Add(contain);
  }
- var o=Theme.Btn("Папка","ghost");o.Click+=(s,e)=>{try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe","\""+a.InstallDir+"\"")
+ var folder=Theme.Btn("Папка","ghost");folder.Click+=(s,e)=>{try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe","\""+a.InstallDir+"\"")
   {UseShellExecute=true});}catch{}};
- right.Children.Add(o);
+ right.Children.Add(folder);
  Grid.SetColumn(right,1);g.Children.Add(right);
- var card=new Border{Background=Theme.Bg2,BorderBrush=Theme.Line,BorderThickness=new Thickness(1),
+ return new Border{Background=Theme.Bg2,BorderBrush=Theme.Line,BorderThickness=new Thickness(1),
   CornerRadius=new CornerRadius(12),Padding=new Thickness(16,12,16,12),Margin=new Thickness(0,0,0,8),Child=g};
- return card;
 }
 static string SvcText(int n)
 {
