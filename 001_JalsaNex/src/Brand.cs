@@ -19,8 +19,7 @@ internal static class Brand
         {
             var geo = Geometry.Parse("F0 " + MarkPath);
             var path = new System.Windows.Shapes.Path { Data = geo, Fill = fill };
-            var vb = new Viewbox { Height = height, Child = path, Stretch = Stretch.Uniform };
-            return vb;
+            return new Viewbox { Height = height, Child = path, Stretch = Stretch.Uniform };
         }
         catch
         {

@@ -266,13 +266,12 @@ internal class DiagnosticDataPage : Grid
                 lines.Children.Add(Theme.T(e.Name, 13.5, Theme.Ink, FontWeights.Medium));
                 lines.Children.Add(Line(e.Producer + " · " + e.Delivery, Theme.Dim));
             }
-            var current = e;
             _events.Children.Add(Clickable(new Border
             {
                 Background = e == _selected ? Theme.Alpha(Colors.White, 12) : Brushes.Transparent,
                 BorderBrush = Theme.Line, BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(14, 10, 14, 10), Child = lines,
-            }, e.Name, () => { _selected = current; ShowEvents(); }));
+            }, e.Name, () => { _selected = e; ShowEvents(); }));
         }
         _eventsCard.Visibility = _detailsCard.Visibility = events.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         ShowDetails();

@@ -94,8 +94,8 @@ internal static class Theme
         BuildPattern();
     }
 
-    // Neue Machina from assets/fonts -- the actual brand typeface
-    // (BRAND.md font-embedding pass). Arial stays when it can't be loaded.
+    // Neue Machina from assets/fonts -- the actual brand typeface (BRAND.md).
+    // Arial stays when it can't be loaded.
     private static void LoadFont()
     {
         try
@@ -206,9 +206,9 @@ internal static class Theme
         accent ??= Accent;
         var (face, fore, border) = kind switch
         {
-            "primary" => (accent, Bg, (Brush)accent),
-            "danger" => ((Brush)Alpha(DangerColor, 30), (Brush)Danger, (Brush)Alpha(DangerColor, 120)),
-            _ => ((Brush)Brushes.Transparent, (Brush)Ink, (Brush)LineStrong),
+            "primary" => (accent, Bg, accent),
+            "danger" => (Alpha(DangerColor, 30), Danger, Alpha(DangerColor, 120)),
+            _ => ((Brush)Brushes.Transparent, Ink, LineStrong),
         };
 
         var btn = new Button
