@@ -54,7 +54,7 @@ internal static class AutoUpdate
 
     internal static AutoState Parse(string text)
     {
-        var st = new AutoState { Enabled = true };
+        var st = new AutoState { Enabled = DefaultEnabled };
         foreach (var raw in (text ?? "").Split('\n'))
         {
             var line = raw.Trim();
@@ -99,7 +99,7 @@ internal static class AutoUpdate
         }
         catch
         {
-            return new AutoState { Enabled = true };
+            return new AutoState { Enabled = DefaultEnabled };
         }
     }
 
@@ -278,9 +278,9 @@ internal static class AutoUpdate
                         Diag.Info("автообновление: ставится " + shown + (outcome == AutoApply.ExitSetup ? " (установщик)" : " (изменившиеся файлы)"));
                         if (outcome == AutoApply.ExitDelta)
                         {
-                            if (Ops.KeyExists("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\JalsaNex"))
-                                Ops.SetStringValue("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\JalsaNex", "DisplayVersion", shown);
-                            Updater.RelaunchAfterExit(Path.Combine(baseDir, "JalsaNex.exe"));
+                            if (Ops.KeyExists("HKLM", SetupInfo.UninstallKey))
+                                Ops.SetStringValue("HKLM", SetupInfo.UninstallKey, "DisplayVersion", shown);
+                            Updater.RelaunchAfterExit(Path.Combine(baseDir, SetupInfo.ExeName));
                         }
                         return true;
                     case AutoApply.RolledBack:
@@ -362,8 +362,7 @@ internal static class AutoUpdate
             return AutoApply.Nothing;
         try
         {
-            var want = info.Version;
-            VerifiedUpdateTransaction.Commit(baseDir, Path.Combine(curDir, "stage"), needed, () => probeNew(want), probeOld);
+            VerifiedUpdateTransaction.Commit(baseDir, Path.Combine(curDir, "stage"), needed, () => probeNew(info.Version), probeOld);
             return AutoApply.ExitDelta;
         }
         catch (UpdateRecoveryException ue)
@@ -527,7 +526,7 @@ internal static class AutoUpdate
 
             if (!usedDelta)
             {
-                var exe = Updater.Bounded(hc, info.Url, 512L * 1024 * 1024);
+                var exe = Updater.Bounded(hc, info.Url, Updater.MaxSetupBytes);
                 if (!string.Equals(Updater.Sha256Hex(exe), info.Sha256, StringComparison.OrdinalIgnoreCase))
                     return Lang.T("Хеш скачанного файла не совпал с манифестом — установка отменена.");
                 using (var fs = new FileStream(Path.Combine(tmp, "setup.exe"), FileMode.CreateNew, FileAccess.Write, FileShare.None))

@@ -53,8 +53,7 @@ namespace JalsaNex
                             entry.Id = null; // a continuing redirect reuses the requestId
                         string httpMethod = Limit(request.GetProperty("method").GetString(), 16), type =
                             p.TryGetProperty("type", out var typeElement)
-                                ? Limit(typeElement.GetString(), 32) : "Unknown", mark = DateTimeOffset.Now
-                                .ToString("O", CultureInfo.InvariantCulture);
+                                ? Limit(typeElement.GetString(), 32) : "Unknown";
                         var fields = new Dictionary<string, object?>
                         {
                             ["method"] = httpMethod, ["resourceType"] = type,
@@ -66,7 +65,7 @@ namespace JalsaNex
                             ["headers"] = Headers(request.TryGetProperty("headers", out var headers) ? headers : default),
                             ["body"] = Body(request, out var exact),
                             ["bodyContentAvailable"] = exact,
-                            ["observedAt"] = mark
+                            ["observedAt"] = DateTimeOffset.Now.ToString("O", CultureInfo.InvariantCulture)
                         };
                         entry = new Entry
                         {
@@ -116,13 +115,13 @@ namespace JalsaNex
                     default: return false;
                 }
                 string payload = JsonSerializer.Serialize(entry.Fields);
-                if (payload.Length > 262144)
+                if (payload.Length > PayloadView.MaxChars)
                 {
                     entry.Fields["body"] = T("Слишком большое тело запроса: содержимое не показано",
                         "Request body is too large to display");
                     payload = JsonSerializer.Serialize(entry.Fields);
                 }
-                if (payload.Length > 262144)
+                if (payload.Length > PayloadView.MaxChars)
                 {
                     Remove(entry); Dropped++; return true;
                 }

@@ -30,7 +30,7 @@ internal static class Updater
     /// <summary>Открытый ключ издателя — единственная копия в коде.</summary>
     internal const string PublisherKey = "<RSAKeyValue><Modulus>8/+kYIMGRqs32sbFtMxJm9zq0/88WVh+vuvDbey/LMQuGqQ3NwrHF+I/md3Fy8ahrP9fRhBnnA/+EzgEUM9TQQhrxykfYJWNpJImF+soJxMS8aUnIJu7DG6tAod+T9hxNlWWs5CEPdBUXnfC9w85Yv8IINsIDgoNS5fud3s6loxvUVUySb6HAMYhX39HRUL3V5kKAxZnjFiryPiHzbxStSXaSjX6jcDdD/RxGv/lzshz3M/Uzp/sZASmFA6ylOK8H8nZh4epvTBQW5KiaUqm4YPwToacVoN4XsKx/fT5GlfYlmdnvRe3rODUMH2eZDikrOi7dy5ucqyr1uGICN/MeG2D4Nbvt5qjuYNrxNQVXqiZwi5Zdo+zcjL2Uq8yny77f91ZwJXVFPQsP8cdXPnbIMmCVcTHHmmlosoo7B8cZ6rh7qvT+vdpRl+hUIpAm08ZYUN04paQlQ9L7gy/JP58UpFTM2a4SE5pnXWt2DcUnh+UBCpOjTWGofQzSSECgwLV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
-    const long MaxSetupBytes = 512L * 1024 * 1024;
+    internal const long MaxSetupBytes = 512L * 1024 * 1024;
 
     /// <summary>Больше этого изменилось — полный установщик (он сжат) скачать быстрее.</summary>
     const long MaxDeltaBytes = 40L * 1024 * 1024;

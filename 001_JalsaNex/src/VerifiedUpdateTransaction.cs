@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -148,16 +147,16 @@ internal static class VerifiedUpdateTransaction
         why = null;
         try
         {
-            string exe = Path.Combine(directory, "JalsaNex.exe");
-            Version? installed = InstalledVersion(directory, exe);
-            if (installed!.Major != expected.Major || installed.Minor != expected.Minor || installed.Build != expected.Build)
+            string exe = Path.Combine(directory, SetupInfo.ExeName);
+            Version installed = InstalledVersion(directory, exe);
+            if (installed.Major != expected.Major || installed.Minor != expected.Minor || installed.Build != expected.Build)
             {
                 why = "version " + installed + " instead of " + expected; return false;
             }
 
             ProcessStartInfo start = new(exe, "--selftest")
             { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = directory };
-            using Process process = Process.Start(start)!;
+            using Process? process = Process.Start(start);
             if (process == null) { why = "process did not start"; return false; }
             if (!process.WaitForExit(45000))
             {

@@ -127,7 +127,7 @@ internal static class WindowsErrorReports
             timeCreated = (string?)system?.Element(ns + "TimeCreated")?.Attribute("SystemTime"),
             data
         });
-        if (payload.Length > 262144) throw new InvalidDataException("record_size_limit");
+        if (payload.Length > PayloadView.MaxChars) throw new InvalidDataException("record_size_limit");
         long.TryParse((string?)system?.Element(ns + "EventRecordID"), NumberStyles.None,
             CultureInfo.InvariantCulture, out long rowId);
         DiagnosticEvent result = new()
