@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 
 namespace JalsaNex
 {
@@ -85,11 +84,11 @@ namespace JalsaNex
                         UninstallString = Ops.GetString(root[0], path, "UninstallString"),
                         MainExe = GhostScanner.FindMainExe(il),
                     };
-                    var loww = il.ToLowerInvariant();
-                    app.HasAutostart = autoruns.Any(a => a.Contains(loww + "\\"));
-                    app.ServiceCount = services.Count(s => s[1].Contains(loww + "\\"));
-                    app.TaskCount = tasks.Count(x => x.Contains(loww + "\\"));
-                    app.NetworkNow = running.Any(d => d.StartsWith(loww + "\\") || d == loww);
+                    var lowerDir = il.ToLowerInvariant();
+                    app.HasAutostart = autoruns.Any(a => a.Contains(lowerDir + "\\"));
+                    app.ServiceCount = services.Count(s => s[1].Contains(lowerDir + "\\"));
+                    app.TaskCount = tasks.Count(x => x.Contains(lowerDir + "\\"));
+                    app.NetworkNow = running.Any(d => d.StartsWith(lowerDir + "\\") || d == lowerDir);
 
                     if (app.MainExe != null)
                     {

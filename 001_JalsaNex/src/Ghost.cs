@@ -1,6 +1,3 @@
-using System.IO;
-using Microsoft.Win32;
-
 namespace JalsaNex;
 
 // Призрак — найденное на диске приложение с его следами.

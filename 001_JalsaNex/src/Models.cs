@@ -1,7 +1,5 @@
 namespace JalsaNex;
 
-using System.Text.Json;
-
 /// <summary>Outcome of the installer protocol.</summary>
 internal enum AutoApply { Nothing, ExitDelta, ExitSetup, RolledBack, Unrecovered, Broken }
 

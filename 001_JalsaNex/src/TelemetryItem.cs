@@ -1,7 +1,4 @@
 using System;
-using System.Linq; using System.Text;
-using System.IO;
-using System.Security.Principal;
 
 namespace JalsaNex
 {

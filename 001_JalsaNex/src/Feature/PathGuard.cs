@@ -15,7 +15,7 @@ internal static class PathGuard
         {
             if (p.IndexOf('~') < 0) return p;
             var sb = new System.Text.StringBuilder(1024);
-            int n = GetLongPathNameW(p, sb, (int)sb.Capacity);
+            int n = GetLongPathNameW(p, sb, sb.Capacity);
             return n > 0 && n < sb.Capacity ? sb.ToString() : p;
         }
         catch { return p; }
@@ -99,10 +99,10 @@ internal static class PathGuard
         {
             if (Directory.Exists(full))
             {
-                bool stockRun = File.Exists(Path.Combine(full, exeName)) || File.Exists(Path.Combine(full, "uninstall.exe"));
+                bool ours = File.Exists(Path.Combine(full, exeName)) || File.Exists(Path.Combine(full, "uninstall.exe"));
                 bool empty = true;
                 foreach (var _ in Directory.EnumerateFileSystemEntries(full)) { empty = false; break; }
-                if (!stockRun && !empty)
+                if (!ours && !empty)
                     return "Папка не пуста и в ней нет прошлой установки NORRORIO Privacy. Выберите пустую или новую папку — при удалении программы её содержимое стирается.";
             }
             else

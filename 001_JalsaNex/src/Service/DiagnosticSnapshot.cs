@@ -1,7 +1,5 @@
-using System.Buffers;
 using System.Globalization;
 using System.Text.Json;
-using System.IO;
 
 namespace JalsaNex;
 

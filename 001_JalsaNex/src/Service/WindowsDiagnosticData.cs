@@ -13,7 +13,7 @@ internal static class WindowsDiagnosticData
            : hr == unchecked((int)0x80070032) || hr == unchecked((int)0x80004001) ? DiagnosticAvailability.Unsupported
            : DiagnosticAvailability.Error;
 
-    private static void Ok(int hr)
+    private static void ThrowIfFailed(int hr)
     {
         if (hr < 0) throw new COMException(null, hr);
     }
@@ -35,20 +35,20 @@ internal static class WindowsDiagnosticData
             { result.Availability = DiagnosticAvailability.ServiceMissing; return result; }
             if (state == DiagnosticServiceState.Stopped)
             { result.Availability = DiagnosticAvailability.ServiceStopped; return result; }
-            Ok(Native.DdqGetDiagnosticDataAccessLevelAllowed(out var level));
+            ThrowIfFailed(Native.DdqGetDiagnosticDataAccessLevelAllowed(out var level));
             if (level < 1) { result.Availability = DiagnosticAvailability.Unavailable; return result; }
-            Ok(Native.DdqCreateSession(1, out session));
+            ThrowIfFailed(Native.DdqCreateSession(1, out session));
             ReadTagNames(session, result.TagNames);
             var criteria = new Native.Criteria();
-            Ok(Native.DdqGetDiagnosticRecordStats(session, ref criteria, out var total, out _, out var max));
+            ThrowIfFailed(Native.DdqGetDiagnosticRecordStats(session, ref criteria, out var total, out _, out var max));
             result.TotalAvailable = total;
             if (total == 0) { result.Availability = DiagnosticAvailability.Empty; return result; }
-            Ok(Native.DdqGetDiagnosticRecordPage(session, ref criteria, 0, MaxEvents, max, out page));
-            Ok(Native.DdqGetDiagnosticRecordCount(page, out var count));
+            ThrowIfFailed(Native.DdqGetDiagnosticRecordPage(session, ref criteria, 0, MaxEvents, max, out page));
+            ThrowIfFailed(Native.DdqGetDiagnosticRecordCount(page, out var count));
             var totalCharacters = MaxTotalChars;
             for (uint i = 0; i < Math.Min(count, MaxEvents); i++)
             {
-                Ok(Native.DdqGetDiagnosticRecordAtIndex(page, i, out var native));
+                ThrowIfFailed(Native.DdqGetDiagnosticRecordAtIndex(page, i, out var native));
                 var item = new DiagnosticEvent
                 {
                     RowId = native.RowId,
