@@ -38,16 +38,16 @@ public class DashboardProfileTests : IDisposable
 {
     static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NORRORIO Privacy");
-    static readonly string File_ = Path.Combine(Dir, "enforced.txt");
+    static readonly string EnforcedFile = Path.Combine(Dir, "enforced.txt");
     readonly bool _dirExisted = Directory.Exists(Dir);
-    readonly byte[] _saved = File.Exists(File_) ? File.ReadAllBytes(File_) : null;
+    readonly byte[] _saved = File.Exists(EnforcedFile) ? File.ReadAllBytes(EnforcedFile) : null;
 
-    public DashboardProfileTests() { if (_saved != null) File.Delete(File_); }
+    public DashboardProfileTests() { if (_saved != null) File.Delete(EnforcedFile); }
 
     public void Dispose()
     {
-        if (_saved != null) File.WriteAllBytes(File_, _saved);
-        else if (File.Exists(File_)) File.Delete(File_);
+        if (_saved != null) File.WriteAllBytes(EnforcedFile, _saved);
+        else if (File.Exists(EnforcedFile)) File.Delete(EnforcedFile);
         if (!_dirExisted && Directory.Exists(Dir) && Directory.GetFileSystemEntries(Dir).Length == 0) Directory.Delete(Dir);
     }
 

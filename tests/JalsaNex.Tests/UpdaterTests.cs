@@ -13,7 +13,7 @@ public sealed class UpdaterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_tmp, true);
 
-    static string Hex(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
+    static string Sha256Hex(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
 
     static string Sign(string payload) =>
         Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
@@ -27,9 +27,9 @@ public sealed class UpdaterTests : IDisposable
     }
 
     static byte[] FilesList(params (string path, byte[] data)[] files) =>
-        Encoding.UTF8.GetBytes(string.Concat(files.Select(f => Hex(f.data) + "\t" + f.data.Length + "\t" + f.path + "\n")));
+        Encoding.UTF8.GetBytes(string.Concat(files.Select(f => Sha256Hex(f.data) + "\t" + f.data.Length + "\t" + f.path + "\n")));
 
-    static byte[] B(string s) => Encoding.UTF8.GetBytes(s);
+    static byte[] Utf8(string s) => Encoding.UTF8.GetBytes(s);
 
     string Dir(string name) => Directory.CreateDirectory(Path.Combine(_tmp, name)).FullName;
 
@@ -71,12 +71,12 @@ public sealed class UpdaterTests : IDisposable
     [Fact]
     public void FileListMustMatchItsHashAndStayInTheFolder()
     {
-        var list = FilesList(("a.dll", B("A")));
-        Assert.Null(Updater.ParseFilesManifest(list, Hex(B("other")), out var error));
+        var list = FilesList(("a.dll", Utf8("A")));
+        Assert.Null(Updater.ParseFilesManifest(list, Sha256Hex(Utf8("other")), out var error));
         Assert.Equal("Список файлов не совпадает с подписанным манифестом.", error);
 
-        var escaping = FilesList(("../evil.dll", B("A")));
-        Assert.Null(Updater.ParseFilesManifest(escaping, Hex(escaping), out error));
+        var escaping = FilesList(("../evil.dll", Utf8("A")));
+        Assert.Null(Updater.ParseFilesManifest(escaping, Sha256Hex(escaping), out error));
         Assert.Equal("Недопустимый путь в списке файлов: ../evil.dll", error);
     }
 
@@ -85,14 +85,13 @@ public sealed class UpdaterTests : IDisposable
     [InlineData(false)]
     public void StagedSetupStartsOnlyWithItsSignedHash(bool rightHash)
     {
-        var root = _tmp;
         var cur = Dir("cur");
-        var setup = B("setup bytes");
+        var setup = Utf8("setup bytes");
         File.WriteAllBytes(Path.Combine(cur, "setup.exe"), setup);
-        File.WriteAllText(Path.Combine(cur, "manifest.txt"), Manifest(Hex(rightHash ? setup : B("else")), null));
+        File.WriteAllText(Path.Combine(cur, "manifest.txt"), Manifest(Sha256Hex(rightHash ? setup : Utf8("else")), null));
         string started = null;
 
-        var outcome = AutoUpdate.ApplyStaged(root, Dir("app"), new Version(1, 0, 0), Key.ToXmlString(false),
+        var outcome = AutoUpdate.ApplyStaged(_tmp, Dir("app"), new Version(1, 0, 0), Key.ToXmlString(false),
             _ => true, () => true, p => started = p, out var version);
 
         Assert.Equal(new Version(2, 0, 0), version);
@@ -108,9 +107,9 @@ public sealed class UpdaterTests : IDisposable
         var cur = Dir("cur");
         var stage = Directory.CreateDirectory(Path.Combine(cur, "stage")).FullName;
         File.WriteAllText(Path.Combine(stage, "a.dll"), "new");
-        var list = FilesList(("a.dll", B("new")));
+        var list = FilesList(("a.dll", Utf8("new")));
         File.WriteAllBytes(Path.Combine(cur, "files.txt"), list);
-        File.WriteAllText(Path.Combine(cur, "manifest.txt"), Manifest(new string('a', 64), Hex(list)));
+        File.WriteAllText(Path.Combine(cur, "manifest.txt"), Manifest(new string('a', 64), Sha256Hex(list)));
 
         var outcome = AutoUpdate.ApplyStaged(_tmp, app, new Version(1, 0, 0), Key.ToXmlString(false),
             _ => false, () => true, null, out _);
@@ -125,21 +124,21 @@ public sealed class UpdaterTests : IDisposable
         var app = Dir("app");
         File.WriteAllText(Path.Combine(app, "a.dll"), "A1");
         File.WriteAllText(Path.Combine(app, "b.dll"), "B");
-        var list = FilesList(("a.dll", B("A2")), ("b.dll", B("B")), ("sub/c.dll", B("C")));
+        var list = FilesList(("a.dll", Utf8("A2")), ("b.dll", Utf8("B")), ("sub/c.dll", Utf8("C")));
         var server = new Server(new()
         {
             [FilesUrl] = list,
             ["https://updates.test/2.0.0/a.dll"] = servedA,
-            ["https://updates.test/2.0.0/b.dll"] = B("B"),
-            ["https://updates.test/2.0.0/sub/c.dll"] = B("C"),
+            ["https://updates.test/2.0.0/b.dll"] = Utf8("B"),
+            ["https://updates.test/2.0.0/sub/c.dll"] = Utf8("C"),
         });
-        return (server, Updater.ParseAndVerify(Manifest(new string('a', 64), Hex(list)), Key.ToXmlString(false), out _));
+        return (server, Updater.ParseAndVerify(Manifest(new string('a', 64), Sha256Hex(list)), Key.ToXmlString(false), out _));
     }
 
     [Fact]
     public void DeltaDownloadsOnlyChangedFiles()
     {
-        var (server, info) = DeltaServer(B("A2"));
+        var (server, info) = DeltaServer(Utf8("A2"));
         var entries = new List<UpdateFileEntry>();
 
         var error = Updater.DownloadDelta(new HttpClient(server), info, Path.Combine(_tmp, "app"), () => Dir("stage"),
@@ -157,7 +156,7 @@ public sealed class UpdaterTests : IDisposable
     [Fact]
     public void DeltaPartWithWrongHashIsRefused()
     {
-        var (server, info) = DeltaServer(B("AX"));
+        var (server, info) = DeltaServer(Utf8("AX"));
 
         var error = Updater.DownloadDelta(new HttpClient(server), info, Path.Combine(_tmp, "app"), () => Dir("stage"),
             new List<UpdateFileEntry>(), out var stage, out _);
