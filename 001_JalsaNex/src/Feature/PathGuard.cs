@@ -83,13 +83,13 @@ internal static class PathGuard
     {
         if (string.IsNullOrEmpty(dir) || dir.Trim().Length == 0)
             return "Укажите папку установки.";
-        var d = dir.Trim();
-        if (d.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0)
+        var trimmed = dir.Trim();
+        if (trimmed.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0)
             return "В пути недопустимые символы.";
         string full;
-        try { full = Path.GetFullPath(d); }
+        try { full = Path.GetFullPath(trimmed); }
         catch { return "Путь указан неверно."; }
-        if (!Path.IsPathFullyQualified(d))
+        if (!Path.IsPathFullyQualified(trimmed))
             return "Укажите полный путь, начиная с буквы диска.";
 
         if (IsProtected(full))
