@@ -105,25 +105,25 @@ namespace JalsaNex
         public static string Validate(string dir, string exeName)
         {
             if (string.IsNullOrEmpty(dir) || dir.Trim().Length == 0) return "Укажите папку установки.";
-            string x = dir.Trim();
-            if (x.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0) return "В пути недопустимые символы.";
-            string f;
-            try { f = Path.GetFullPath(x); } catch { return "Путь указан неверно."; }
-            if (!Path.IsPathFullyQualified(x)) return "Укажите полный путь, начиная с буквы диска.";
-            if (IsProtected(f)) return "В эту папку устанавливать нельзя — при удалении программы её содержимое было бы стёрто целиком. Добавьте к пути подпапку, например «\\NORRORIO Privacy».";
+            string trimmed = dir.Trim();
+            if (trimmed.IndexOfAny(new[] { '*', '?', '"', '<', '>', '|' }) >= 0) return "В пути недопустимые символы.";
+            string full;
+            try { full = Path.GetFullPath(trimmed); } catch { return "Путь указан неверно."; }
+            if (!Path.IsPathFullyQualified(trimmed)) return "Укажите полный путь, начиная с буквы диска.";
+            if (IsProtected(full)) return "В эту папку устанавливать нельзя — при удалении программы её содержимое было бы стёрто целиком. Добавьте к пути подпапку, например «\\NORRORIO Privacy».";
             try
             {
-                if (Directory.Exists(f))
+                if (Directory.Exists(full))
                 {
-                    bool ours = File.Exists(Path.Combine(f, exeName)) || File.Exists(Path.Combine(f, "uninstall.exe"));
+                    bool ours = File.Exists(Path.Combine(full, exeName)) || File.Exists(Path.Combine(full, "uninstall.exe"));
                     bool empty = true;
-                    foreach (var _ in Directory.EnumerateFileSystemEntries(f)) { empty = false; break; }
+                    foreach (var _ in Directory.EnumerateFileSystemEntries(full)) { empty = false; break; }
                     if (!ours && !empty)
                         return "Папка не пуста и в ней нет прошлой установки NORRORIO Privacy. Выберите пустую или новую папку — при удалении программы её содержимое стирается.";
                 }
                 else
                 {
-                    string parent = Path.GetDirectoryName(f.TrimEnd('\\'));
+                    string parent = Path.GetDirectoryName(full.TrimEnd('\\'));
                     if (string.IsNullOrEmpty(parent) || !Directory.Exists(parent))
                         return "Родительской папки не существует.";
                 }

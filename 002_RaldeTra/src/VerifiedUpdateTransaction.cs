@@ -136,7 +136,7 @@ internal static class VerifiedUpdateTransaction
         why = null;
         try
         {
-            string exe = Path.Combine(directory, "JalsaNex.exe");
+            string exe = Path.Combine(directory, SetupInfo.ExeName);
             Version actual = InstalledVersion(directory, exe);
             if (actual.Major != expected.Major || actual.Minor != expected.Minor || actual.Build != expected.Build)
             {

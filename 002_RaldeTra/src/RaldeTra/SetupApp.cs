@@ -59,9 +59,8 @@ internal class SetupApp : Application
             {
                 if (!res.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase)) continue;
                 string file = Path.Combine(tmp, res[(res.LastIndexOf('.', res.Length - 5) + 1)..]);
-                string name = res;
-                int idx = name.IndexOf("NeueMachina");
-                if (idx >= 0) file = Path.Combine(tmp, name[idx..]);
+                int idx = res.IndexOf("NeueMachina");
+                if (idx >= 0) file = Path.Combine(tmp, res[idx..]);
                 using Stream? s = asm.GetManifestResourceStream(res);
                 using FileStream f = File.Create(file);
                 s!.CopyTo(f);

@@ -81,15 +81,15 @@ internal class SetupWindow : Window
         {
             case 0:
                 _host.Content = StepWelcome();
-                SetFooter(new FBtn("Далее", true, () => Show(1)));
+                SetFooter(new FooterButton("Далее", true, () => Show(1)));
                 break;
             case 1:
                 _host.Content = StepInfo();
-                SetFooter(new FBtn("Назад", false, () => Show(0)), new FBtn("Далее", true, () => Show(2)));
+                SetFooter(new FooterButton("Назад", false, () => Show(0)), new FooterButton("Далее", true, () => Show(2)));
                 break;
             case 2:
                 _host.Content = StepOptions();
-                SetFooter(new FBtn("Назад", false, () => Show(1)), new FBtn("Установить", true, () => { if (ValidateDir()) Show(3); }));
+                SetFooter(new FooterButton("Назад", false, () => Show(1)), new FooterButton("Установить", true, () => { if (ValidateDir()) Show(3); }));
                 break;
             case 3:
                 _host.Content = StepProgress();
@@ -98,12 +98,12 @@ internal class SetupWindow : Window
                 break;
             case 4:
                 _host.Content = StepFinish();
-                SetFooter(new FBtn("Готово", true, Finish));
+                SetFooter(new FooterButton("Готово", true, Finish));
                 break;
         }
     }
 
-    void SetFooter(params FBtn[] buttons)
+    void SetFooter(params FooterButton[] buttons)
     {
         _footer.Children.Clear();
         foreach (var b in buttons)
@@ -111,8 +111,7 @@ internal class SetupWindow : Window
             var bu = Theme.Btn(b.Label, b.Primary ? "primary" : "ghost");
             bu.Margin = new Thickness(10, 0, 0, 0);
             bu.MinWidth = 120;
-            Action act = b.Act;
-            bu.Click += (_, _) => act();
+            bu.Click += (_, _) => b.Act();
             _footer.Children.Add(bu);
         }
     }
@@ -255,7 +254,7 @@ internal class SetupWindow : Window
             try
             {
                 Installer.Install(_installDir, _desktopShortcut, _autostart, SetProgress);
-                return (string?)null;
+                return null;
             }
             catch (Exception e) { return e.Message; }
         }).ContinueWith(t =>
@@ -287,17 +286,17 @@ internal class SetupWindow : Window
     {
         if (string.IsNullOrEmpty(_installError) && _launchAfter)
         {
-            try { Process.Start(new ProcessStartInfo(Path.Combine(_installDir, "JalsaNex.exe")) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(Path.Combine(_installDir, SetupInfo.ExeName)) { UseShellExecute = true }); }
             catch { }
         }
         Close();
     }
 
-    class FBtn
+    class FooterButton
     {
         public string Label;
         public bool Primary;
         public Action Act;
-        public FBtn(string l, bool p, Action a) { Label = l; Primary = p; Act = a; }
+        public FooterButton(string label, bool primary, Action act) { Label = label; Primary = primary; Act = act; }
     }
 }

@@ -40,9 +40,8 @@ internal static class UpdateFlow
 
     public static bool HasAutostart()
     {
-        var r = Ops.Run("schtasks.exe",
-            "/Query /TN \"" + SetupInfo.TaskName + "\"", 15000);
-        return r.Ok;
+        return Ops.Run("schtasks.exe",
+            "/Query /TN \"" + SetupInfo.TaskName + "\"", 15000).Ok;
     }
 
     public static bool AppWasRunning()
