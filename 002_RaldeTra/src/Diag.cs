@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace JalsaNex
 {
-    /// Diagnostic log (%ProgramData%\AXM Privacy\norrorio-privacy.log). The user is asked to
+    /// Diagnostic log (%ProgramData%\NORRORIO Privacy\norrorio-privacy.log). The user is asked to
     /// attach it to a bug report, so it must say the truth: what was tried, what
     /// came back — and what was NOT applied.
     internal static class Diag

@@ -5,7 +5,7 @@ namespace JalsaNex
     // Таблица статических русских строк.
     internal static partial class Lang
     {
-        private static readonly Dictionary<string, string> Static = new Dictionary<string, string>(System.StringComparer.Ordinal)
+        private static readonly Dictionary<string, string> Translations = new Dictionary<string, string>(System.StringComparer.Ordinal)
         {
             // Собираемые данные
             { "Собираемые данные", "Collected data" },

@@ -37,12 +37,12 @@ namespace JalsaNex
         public static string T(string ru)
         {
             if (!En || string.IsNullOrEmpty(ru)) return ru;
-            return Static.TryGetValue(ru, out string translated) ? translated : ru;
+            return Translations.TryGetValue(ru, out string translated) ? translated : ru;
         }
 
-        internal static bool HasTranslation(string ru) => !string.IsNullOrEmpty(ru) && Static.ContainsKey(ru);
+        internal static bool HasTranslation(string ru) => !string.IsNullOrEmpty(ru) && Translations.ContainsKey(ru);
 
-        internal static int TranslationCount => Static.Count;
+        internal static int TranslationCount => Translations.Count;
     }
 
 }

@@ -89,18 +89,18 @@ namespace JalsaNex
                 psi.CreateNoWindow = true;
                 using (Process p = Process.Start(psi))
                 {
-                    MemoryStream mo = new MemoryStream();
-                    MemoryStream me = new MemoryStream();
-                    var to = p.StandardOutput.BaseStream.CopyToAsync(mo);
-                    var te = p.StandardError.BaseStream.CopyToAsync(me);
+                    MemoryStream stdout = new MemoryStream();
+                    MemoryStream stderr = new MemoryStream();
+                    var readOut = p.StandardOutput.BaseStream.CopyToAsync(stdout);
+                    var readErr = p.StandardError.BaseStream.CopyToAsync(stderr);
                     if (!p.WaitForExit(timeoutMs))
                         { try { p.Kill(); } catch { } }
                     else
                         { try { p.WaitForExit(); } catch { } }
-                    try { System.Threading.Tasks.Task.WaitAll(new[] { to, te }, 5000); } catch { }
+                    try { System.Threading.Tasks.Task.WaitAll(new[] { readOut, readErr }, 5000); } catch { }
                     r.ExitCode = p.HasExited ? p.ExitCode : -1;
-                    r.StdOut = DecodeConsole(mo.ToArray());
-                    r.StdErr = DecodeConsole(me.ToArray());
+                    r.StdOut = DecodeConsole(stdout.ToArray());
+                    r.StdErr = DecodeConsole(stderr.ToArray());
                 }
             }
             catch (Exception ex)
@@ -426,8 +426,7 @@ namespace JalsaNex
 
         private static string ConsentSub(string cap, string exePath)
         {
-            return @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\"
-                + cap + @"\NonPackaged\" + exePath.Replace("\\", "#");
+            return ConsentBase + @"\" + cap + @"\NonPackaged\" + exePath.Replace("\\", "#");
         }
 
         public static void SetSensorConsent(string exePath, string value)
@@ -580,16 +579,16 @@ namespace JalsaNex
 
         private static List<Process> ConsoleExplorers()
         {
-            var ex = new List<Process>();
-            try { ex.AddRange(Process.GetProcessesByName("explorer")); }
-            catch { return ex; }
-            int sid = -1;
-            try { sid = unchecked((int)WTSGetActiveConsoleSessionId()); } catch { }
-            if (sid < 0) return ex;
+            var explorers = new List<Process>();
+            try { explorers.AddRange(Process.GetProcessesByName("explorer")); }
+            catch { return explorers; }
+            int sessionId = -1;
+            try { sessionId = unchecked((int)WTSGetActiveConsoleSessionId()); } catch { }
+            if (sessionId < 0) return explorers;
             var same = new List<Process>();
-            foreach (Process e in ex)
-            { try { if (e.SessionId == sid) same.Add(e); } catch { } }
-            return same.Count > 0 ? same : ex;
+            foreach (Process e in explorers)
+            { try { if (e.SessionId == sessionId) same.Add(e); } catch { } }
+            return same.Count > 0 ? same : explorers;
         }
 
         public static string InteractiveUserSid()

@@ -1,5 +1,3 @@
-using JalsaNex;
-
 namespace JalsaNex
 {
     internal class ContainedApp

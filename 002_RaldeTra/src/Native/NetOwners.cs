@@ -7,9 +7,9 @@ namespace JalsaNex
     // Определяет, какой крупной компании принадлежит адрес, по известным диапазонам сетей.
     internal static class NetOwners
     {
-        private class R { public byte[] Net; public int Bits; public string Name; }
+        private class NetRange { public byte[] Net; public int Bits; public string Name; }
 
-        private static readonly List<R> Ranges = Build(new string[]
+        private static readonly List<NetRange> Ranges = Build(new string[]
         {
             // Apple
             "17.0.0.0/8=Apple",
@@ -45,9 +45,9 @@ namespace JalsaNex
             "2a02:6b8::/32=Яндекс","2606:4700::/32=Cloudflare","2620:149::/32=Apple","2001:67c:4e8::/48=Telegram",
         });
 
-        private static List<R> Build(string[] defs)
+        private static List<NetRange> Build(string[] defs)
         {
-            var list = new List<R>();
+            var list = new List<NetRange>();
             foreach (string def in defs)
             {
                 try
@@ -55,18 +55,17 @@ namespace JalsaNex
                     int eq = def.IndexOf('=');
                     string cidr = def.Substring(0, eq);
                     int slash = cidr.IndexOf('/');
-                    var r = new R
+                    list.Add(new NetRange
                     {
                         Net = IPAddress.Parse(cidr.Substring(0, slash)).GetAddressBytes(),
                         Bits = int.Parse(cidr.Substring(slash + 1)),
                         Name = def.Substring(eq + 1)
-                    };
-                    list.Add(r);
+                    });
                 }
                 catch { }
             }
             // Самые узкие диапазоны первыми: если перекроются, победит более точный адрес.
-            list.Sort(delegate(R a, R b) { return b.Bits.CompareTo(a.Bits); });
+            list.Sort(delegate(NetRange a, NetRange b) { return b.Bits.CompareTo(a.Bits); });
             return list;
         }
 
@@ -78,7 +77,7 @@ namespace JalsaNex
                 // v6-mapped v4 (::ffff:1.2.3.4) тоже сравниваем как v4.
                 if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
                 byte[] a = ip.GetAddressBytes();
-                foreach (R r in Ranges)
+                foreach (NetRange r in Ranges)
                 {
                     if (r.Net.Length != a.Length) continue;
                     if (PrefixMatch(a, r.Net, r.Bits)) return r.Name;
